@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BCG.WPF
+{
+    public partial class App : Application
+    {
+    }
+}
