@@ -482,9 +482,10 @@ namespace BCG.WPF.ViewModels
         /// </summary>
         private void RefreshBarCode()
         {
-            // The old image is dropped first, so a failed attempt never leaves an outdated picture
-            // for copy or save.
+            // The old image is disposed and dropped first, so a failed attempt never leaves an
+            // outdated picture for copy or save.
             _finalBitmapSource = null;
+            _finalBitmap?.Dispose();
             _finalBitmap = null;
 
             if (string.IsNullOrWhiteSpace(_bcData))
@@ -502,7 +503,7 @@ namespace BCG.WPF.ViewModels
                     var sizes = ConvertToPixels(SizeUnit, new Tuple<double, double>(ImageWidth, ImageHeight), screenDPI);
                     Bitmap bitmap = new Bitmap(sizes.Item1, sizes.Item2);
 
-                    Font font = new Font(FontName, FontSize);
+                    using (Font font = new Font(FontName, FontSize))
                     using (Graphics gfx = Graphics.FromImage(bitmap))
                     {
                         string data = BcData;
@@ -544,6 +545,7 @@ namespace BCG.WPF.ViewModels
                         int left = bitmap.Width / 2 - img.Width / 2;
                         int top = t;
                         gfx.DrawImage(img,  new System.Drawing.Point(left, top));
+                        img.Dispose();
                         if (titleMeasured.Width > 0)
                         {
                             // The title is centered and drawn inside the top margin, above the
@@ -802,6 +804,9 @@ namespace BCG.WPF.ViewModels
                 case ".BMP":
                     _finalBitmap.Save(filename, ImageFormat.Bmp);
                     break;
+                default:
+                    MessageBox.Show(string.Format("Barcode image has not been saved: {0} is not a JPG, PNG or BMP file!", System.IO.Path.GetFileName(filename)), "Save to file", MessageBoxButton.OK);
+                    return;
             }
             MessageBox.Show(string.Format("Barcode image has been saved to {0}!", System.IO.Path.GetFileName(filename)), "Save to file", MessageBoxButton.OK);            
         }
