@@ -67,7 +67,7 @@ namespace BCG.WPF.ViewModels
         SizeUnitEnum _sizeUnit;
         double _imageWidth;
         double _imageHeight;
-        List<int> _rotarionList;
+        List<int> _rotationList;
         int _rotation;
         ImageSource _bcImage;
         RelayCommand _cmdWidthDecrease;
@@ -414,10 +414,10 @@ namespace BCG.WPF.ViewModels
 
         public List<int> RotationList
         {
-            get { return _rotarionList; }
+            get { return _rotationList; }
             set
             {
-                _rotarionList = value;
+                _rotationList = value;
                 RaisePropertyChanged(() => RotationList);
             }
         }
