@@ -506,20 +506,17 @@ namespace BCG.WPF.ViewModels
                     using (Font font = new Font(FontName, FontSize))
                     using (Graphics gfx = Graphics.FromImage(bitmap))
                     {
-                        string data = BcData;
                         // The bitmap starts out transparent, so it is filled white to give saved
                         // JPG and BMP files a white background.
                         gfx.FillRectangle(System.Drawing.Brushes.White, 0, 0, bitmap.Width, bitmap.Height);
                         int margin = ConvertInchesToPixels(MarginInches, screenDPI);
-                        int margin2 = ConvertInchesToPixels(MarginInches, screenDPI);
                         SizeF titleMeasured = SizeF.Empty;
                         if (!string.IsNullOrWhiteSpace(BcTitle))
                             titleMeasured = gfx.MeasureString(BcTitle, font);
                         // The top offset leaves room for the title when there is one. With a 14 px
                         // title at 96 DPI: 14 + 2 + 9 = 25 px. Without a title it is just the 9 px
                         // margin.
-                        int t = (int)(titleMeasured.Height > 0 ? titleMeasured.Height + TextMarginPixels + margin : margin);
-                        int b = margin;
+                        int top = (int)(titleMeasured.Height > 0 ? titleMeasured.Height + TextMarginPixels + margin : margin);
 
                         BarcodeLib.Barcode barcode = new BarcodeLib.Barcode();
                         Image img = null;
@@ -531,7 +528,7 @@ namespace BCG.WPF.ViewModels
                             // with a title: 384 - 18 = 366 wide and 192 - 25 - 9 = 158 high. Any
                             // exception here, such as data invalid for the chosen type, is shown
                             // to the user instead of an image.
-                            img = barcode.Encode(BcType.Item2, data, System.Drawing.Color.Black, System.Drawing.Color.White, bitmap.Width - margin2 * 2, (bitmap.Height - t - b));
+                            img = barcode.Encode(BcType.Item2, BcData, System.Drawing.Color.Black, System.Drawing.Color.White, bitmap.Width - margin * 2, bitmap.Height - top - margin);
                         }
                         catch (Exception ex)
                         {
@@ -543,16 +540,15 @@ namespace BCG.WPF.ViewModels
                         // Centers the barcode horizontally. Integer halves can shift it left by a
                         // pixel.
                         int left = bitmap.Width / 2 - img.Width / 2;
-                        int top = t;
                         gfx.DrawImage(img,  new System.Drawing.Point(left, top));
                         img.Dispose();
                         if (titleMeasured.Width > 0)
                         {
                             // The title is centered and drawn inside the top margin, above the
-                            // barcode area set aside by t.
+                            // barcode area set aside by top.
                             float currentX = bitmap.Width / 2 - titleMeasured.Width / 2;
-                            int currentY = (int)(margin);
-                            gfx.DrawString(BcTitle, font, System.Drawing.Brushes.Black, (float)currentX, (float)currentY);
+                            int currentY = margin;
+                            gfx.DrawString(BcTitle, font, System.Drawing.Brushes.Black, currentX, currentY);
                         }
                     }
 
