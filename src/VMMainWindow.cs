@@ -615,10 +615,8 @@ namespace BCG.WPF.ViewModels
             if (sourceUnit == targetUnit)
                 return originalSize;
 
-            var key = new Tuple<SizeUnitEnum, SizeUnitEnum>(sourceUnit, targetUnit);
-            var conversion = UnitConversion.FirstOrDefault(x => x.Key.Item1 == key.Item1 && x.Key.Item2 == key.Item2);
-            var converted = new Tuple<double, double>(Math.Round(originalSize.Item1 * conversion.Value, 2), Math.Round(originalSize.Item2 * conversion.Value, 2));
-            return converted;
+            var conversion = UnitConversion.FirstOrDefault(x => x.Key.Item1 == sourceUnit && x.Key.Item2 == targetUnit);
+            return new Tuple<double, double>(Math.Round(originalSize.Item1 * conversion.Value, 2), Math.Round(originalSize.Item2 * conversion.Value, 2));
         }
 
         private Tuple<int, int> ConvertToPixels(SizeUnitEnum unit, Tuple<double, double> size, Tuple<double, double> dpi)
