@@ -799,10 +799,10 @@ namespace BCG.WPF.ViewModels
                     _finalBitmap.Save(filename, ImageFormat.Bmp);
                     break;
                 default:
-                    MessageBox.Show(string.Format("Barcode image has not been saved: {0} is not a JPG, PNG or BMP file!", System.IO.Path.GetFileName(filename)), "Save to file", MessageBoxButton.OK);
+                    MessageBox.Show(string.Format("Barcode image has not been saved: {0} is not a JPG, PNG or BMP file!", Path.GetFileName(filename)), "Save to file", MessageBoxButton.OK);
                     return;
             }
-            MessageBox.Show(string.Format("Barcode image has been saved to {0}!", System.IO.Path.GetFileName(filename)), "Save to file", MessageBoxButton.OK);            
+            MessageBox.Show(string.Format("Barcode image has been saved to {0}!", Path.GetFileName(filename)), "Save to file", MessageBoxButton.OK);            
         }
 
         private bool CanClear()
